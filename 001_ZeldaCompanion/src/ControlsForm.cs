@@ -41,7 +41,7 @@ public sealed class ControlsForm : Form
         foreach (var header in new[] { "Keyboard", "Controller" }) grid.Columns.Add(new DataGridViewButtonColumn { Name = header, HeaderText = header, Width = header == "Keyboard" ? 215 : 225, FlatStyle = FlatStyle.Flat, SortMode = DataGridViewColumnSortMode.NotSortable, DefaultCellStyle = new() { BackColor = Theme.Surface, ForeColor = Theme.Gold, SelectionBackColor = Theme.Surface, SelectionForeColor = Theme.Ink, Font = Theme.Font(11, FontStyle.Bold), Padding = new(4) } });
         grid.AccessibleName = "Actions and current keyboard and controller bindings"; shell.Controls.Add(grid, 0, 1);
         var bottom = new PageColumn { Padding = new(0, 14, 0, 0) }; bottom.Add(feedback, 12);
-        var defaults = Theme.Button("Restore defaults", false, 165), discard = Theme.Button("Discard changes", false, 165);
+        ActionButton defaults = Theme.Button("Restore defaults", false, 165), discard = Theme.Button("Discard changes", false, 165);
         bottom.Add(Theme.Row(defaults, clear, discard, save));
         shell.Controls.Add(bottom, 0, 2);
         defaults.Click += (_, _) => { bindings.Defaults(); dirty = true; Render(); Message("Default bindings restored. Save controls to apply them."); };

@@ -8,17 +8,6 @@ using System.Text.RegularExpressions;
 
 namespace ZeldaCompanion;
 
-public sealed record SoundtrackChoice(string PackId, int Volume, bool Resume, bool Deluxe);
-
-public sealed record SoundtrackPack(
-    string Id,
-    string Title,
-    string Format,
-    int[] Tracks,
-    long Bytes,
-    Dictionary<string, string> Hashes,
-    string Source);
-
 public sealed class SoundtrackLibrary(string dataFolder)
 {
     private sealed record TrackSource(int Number, string Format, string Group, long Length, Func<Stream> Open);
@@ -209,7 +198,7 @@ public sealed class SoundtrackLibrary(string dataFolder)
                     bytes += copied;
                 }
                 ValidateHeader(target, track.Format);
-                await using var file = File.OpenRead(target); hashes[name] = Convert.ToHexString(await SHA256.HashDataAsync(file, cancel)).ToLowerInvariant();
+                using var file = File.OpenRead(target); hashes[name] = Convert.ToHexString(await SHA256.HashDataAsync(file, cancel)).ToLowerInvariant();
             }
             // The pack id depends only on track names and content hashes, so importing the same
             // audio twice under any title gives the same id and folder. Ordinal ordering keeps the
@@ -237,7 +226,7 @@ public sealed class SoundtrackLibrary(string dataFolder)
                 {
                     var path = Path.Combine(dest, expected.Key);
                     if (!File.Exists(path)) { intact = false; break; }
-                    await using var file = File.OpenRead(path);
+                    using var file = File.OpenRead(path);
                     if (Convert.ToHexString(await SHA256.HashDataAsync(file, cancel)).ToLowerInvariant() != expected.Value) { intact = false; break; }
                 }
                 if (!intact)
