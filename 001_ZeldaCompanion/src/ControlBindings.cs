@@ -78,8 +78,8 @@ public sealed class ControlBindings
 
     public void Defaults()
     {
-        foreach (var entry in values)
-            values[entry.Key] = Split((entry.Key.pad ? PadDefaults : KeyDefaults).GetValueOrDefault(entry.Key.key, ""));
+        foreach (var (pad, key) in values.Keys.ToArray())
+            values[(pad, key)] = Split((pad ? PadDefaults : KeyDefaults).GetValueOrDefault(key, ""));
     }
 
     /// <summary>
