@@ -15,12 +15,12 @@ internal static class Theme
     public static Font Font(float size, FontStyle style = FontStyle.Regular) => new("Segoe UI", size, style, GraphicsUnit.Point);
 
     public static Label Text(string text, float size, Color? color = null, FontStyle style = FontStyle.Regular) =>
-        new() { Text = text, AutoSize = true, Font = Font(size, style), ForeColor = color ?? Ink, BackColor = Color.Transparent };
+        new() { Text = text, AutoSize = true, UseMnemonic = false, Font = Font(size, style), ForeColor = color ?? Ink, BackColor = Color.Transparent };
 
     public static ActionButton Button(string text, bool primary, int width) => new() { Text = text, Primary = primary, Width = width };
 
     public static CheckBox Check(string text, bool @checked) =>
-        new() { Text = text, Checked = @checked, AutoSize = true, Font = Font(11), ForeColor = Ink, BackColor = Color.Transparent };
+        new() { Text = text, Checked = @checked, AutoSize = true, UseMnemonic = false, Font = Font(11), ForeColor = Ink, BackColor = Color.Transparent };
 
     public static ComboBox Combo(int width) =>
         new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = width, FlatStyle = FlatStyle.Flat, Font = Font(11), BackColor = Rail, ForeColor = Ink };
@@ -69,7 +69,7 @@ internal sealed class ActionButton : Button
         using (var fill = new SolidBrush(back)) e.Graphics.FillRectangle(fill, ClientRectangle);
         if (Navigation && Selected) using (var bar = new SolidBrush(Theme.Gold)) e.Graphics.FillRectangle(bar, 0, 8, 4, Height - 16);
         else if (!Primary && !Navigation) using (var border = new Pen(Selected ? Theme.Gold : Theme.Line)) e.Graphics.DrawRectangle(border, 0, 0, Width - 1, Height - 1);
-        var flags = TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | (Navigation ? TextFormatFlags.Left : TextFormatFlags.HorizontalCenter);
+        var flags = TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | (Navigation ? TextFormatFlags.Left : TextFormatFlags.HorizontalCenter);
         TextRenderer.DrawText(e.Graphics, Text, Font, Navigation ? new Rectangle(16, 0, Width - 16, Height) : ClientRectangle, fore, flags);
         if (Focused && ShowFocusCues) ControlPaint.DrawFocusRectangle(e.Graphics, Rectangle.Inflate(ClientRectangle, -3, -3));
     }
@@ -87,13 +87,19 @@ internal sealed class PageColumn : TableLayoutPanel
     }
 
     /// <summary>
-    /// Adds control as the next row with gap pixels below it. Plain panels and multi-line text
-    /// boxes stretch to the column's width; everything else keeps its own size.
+    /// An undocked column (a labeled field in a row) keeps the width of its content rather than
+    /// the width on offer.
+    /// </summary>
+    public override Size GetPreferredSize(Size proposedSize) => base.GetPreferredSize(Dock == DockStyle.None ? Size.Empty : proposedSize);
+
+    /// <summary>
+    /// Adds control as the next row with gap pixels below it. In a docked column, plain panels and
+    /// multi-line text boxes stretch to its width; everything else keeps its own size.
     /// </summary>
     public void Add(Control control, int gap = 0)
     {
         control.Margin = new(0, 0, 0, gap);
-        if (control is Panel and not TableLayoutPanel and not FlowLayoutPanel || control is TextBox { Multiline: true }) control.Dock = DockStyle.Top;
+        if (Dock != DockStyle.None && control is Panel and not TableLayoutPanel and not FlowLayoutPanel || control is TextBox { Multiline: true }) control.Dock = DockStyle.Top;
         RowStyles.Add(new RowStyle(SizeType.AutoSize));
         Controls.Add(control, 0, RowCount++);
     }
