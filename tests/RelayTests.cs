@@ -37,7 +37,7 @@ public sealed class RelayTests : IAsyncLifetime
     /// <summary>
     /// A frame from the bridge's game: valid, with the bridge's token and slot.
     /// </summary>
-    static byte[] GameFrame(Bridge bridge)
+    internal static byte[] GameFrame(Bridge bridge)
     {
         var frame = new byte[Protocol.Size];
         "Z3N2"u8.CopyTo(frame);

@@ -103,12 +103,8 @@ public sealed class StandInTests : LauncherTest
         await Until(form, () => Field<Label>(form, "roster").Text.Contains("Bob"));
         await Until(form, () => guest.Received > 0);
 
-        var frame = new byte[Protocol.Size];
-        "Z3N2"u8.CopyTo(frame);
-        BitConverter.GetBytes(guest.Token).CopyTo(frame, 4);
-        frame[12] = 1; frame[13] = (byte)guest.Welcome.Slot;
         using var guestGame = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        await guestGame.SendAsync(frame, frame.Length, new IPEndPoint(IPAddress.Loopback, guest.Port));
+        await guestGame.SendAsync(RelayTests.GameFrame(guest), Protocol.Size, new IPEndPoint(IPAddress.Loopback, guest.Port));
         await Until(form, () => Log.Contains("Player 2 (Bob) is in the game."));
         Assert.Contains("Room start frame received", Log);
         await UntilStatus(form, "Game closed");

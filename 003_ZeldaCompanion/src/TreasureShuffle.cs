@@ -57,8 +57,7 @@ public sealed class TreasureShuffle(string dataFolder, string baseAssets)
         var assets = File.ReadAllBytes(baseAssets);
         var baseHash = Convert.ToHexString(SHA256.HashData(assets));
         var identity = SHA256.HashData(Encoding.UTF8.GetBytes($"{Version}\n{seed}\n{options.Style}\n{options.HeartPieces}\n{baseHash}"));
-        var table = ChestTable(assets);
-        var count = BinaryPrimitives.ReadUInt16LittleEndian(assets.AsSpan(table - 2));
+        var (table, count) = ChestTable(assets);
         var chests = new List<ShuffleChest>();
         var perRoom = new Dictionary<int, int>();
         for (var i = 0; i < count; i++)
@@ -90,12 +89,13 @@ public sealed class TreasureShuffle(string dataFolder, string baseAssets)
         return new ShuffleResult(assets, recipe, result);
     }
 
-    static int ChestTable(byte[] assets)
+    static (int Table, int Count) ChestTable(byte[] assets)
     {
         var tag = assets.AsSpan().IndexOf("CHST"u8);
-        if (tag < 0 || tag + 6 + BinaryPrimitives.ReadUInt16LittleEndian(assets.AsSpan(tag + 4)) * 3 > assets.Length)
+        var count = tag < 0 || tag + 6 > assets.Length ? -1 : BinaryPrimitives.ReadUInt16LittleEndian(assets.AsSpan(tag + 4));
+        if (count < 0 || tag + 6 + count * 3 > assets.Length)
             throw new InvalidDataException("The game data has no chest table. Choose your original USA ROM on the Play page again.");
-        return tag + 6;
+        return (tag + 6, count);
     }
 
     static string ItemName(byte item) => item switch
@@ -160,9 +160,9 @@ public sealed class TreasureShuffle(string dataFolder, string baseAssets)
         catch (JsonException) { recipe = null; }
         if (recipe is not { Version: Version, Seed: not null, Options: not null, BaseHash: not null, Id: not null, OutputHash: not null })
             throw new InvalidDataException("This is not a Companion Treasure Shuffle v1 recipe.");
-        if (!File.Exists(baseAssets) || Protocol.HashFile(baseAssets) != recipe.BaseHash)
-            throw new IOException("This recipe was made with other game data. Use your own original USA game data.");
         var reproduced = Shuffle(recipe.Seed, recipe.Options);
+        if (reproduced.Recipe.BaseHash != recipe.BaseHash)
+            throw new IOException("This recipe was made with other game data. Use your own original USA game data.");
         if (reproduced.Recipe.Id != recipe.Id || reproduced.Recipe.OutputHash != recipe.OutputHash)
             throw new InvalidDataException("This recipe could not be reproduced on this PC.");
         return Store(reproduced).Recipe;

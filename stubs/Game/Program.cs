@@ -57,7 +57,7 @@ static class StandIn
         var frame = new byte[Size];
         Encoding.ASCII.GetBytes("Z3N2").CopyTo(frame, 0);
         BitConverter.GetBytes(token).CopyTo(frame, 4);
-        frame[12] = 1; frame[13] = slot; frame[14] = 0; frame[17] = 0; frame[20] = slot; frame[21] = 1;
+        frame[12] = 1; frame[13] = slot; frame[20] = slot; frame[21] = 1; // playing, outdoors in the light world
         var nameBytes = Encoding.UTF8.GetBytes(name);
         Array.Copy(nameBytes, 0, frame, NameOffset, Math.Min(nameBytes.Length, NameBytes - 1));
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
