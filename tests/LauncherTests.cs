@@ -74,6 +74,24 @@ public sealed class LauncherTests : LauncherTest
         await Close(form);
     });
 
+    [Fact]
+    public Task FailedInternetCreateStopsItsRelayAndALanRoomStartsAfter() => Ui.Run(async () =>
+    {
+        GameData();
+        var form = Open();
+        Click(form, "Online");
+        Ui.All(form).OfType<TextBox>().Single(t => t.AccessibleName == "Your player name").Text = "Zelda";
+        Click(form, "Create room & play");
+        await UntilStatus(form, "Something needs attention");
+        Assert.Contains("Internet helper is missing", Status(form));
+        Assert.Equal("Start local relay", Field<ActionButton>(form, "host").Text);
+        Ui.All(form).OfType<ComboBox>().Single(c => c.Items.Contains("Same network / LAN")).SelectedItem = "Same network / LAN";
+        Click(form, "Create room & play");
+        await UntilStatus(form, "Online game started");
+        await UntilStatus(form, "Game closed");
+        await Close(form);
+    });
+
     internal static byte[] Track(int frames = 4) => [.. "MSU1"u8.ToArray(), 0, 0, 0, 0, .. new byte[frames * 4]];
 
     [Fact]

@@ -126,7 +126,7 @@ public sealed class TreasureShuffle(string dataFolder, string baseAssets)
     {
         var recipe = Load(id);
         if (!File.Exists(baseAssets) || Protocol.HashFile(baseAssets) != recipe.BaseHash)
-            throw new IOException("Your game data changed since this seed was made. Generate the seed again or import its recipe.");
+            throw new IOException("Your game data changed since this seed was made. Build it again from the USA ROM this seed was made with: Change ROM… on Play.");
         if (!File.Exists(AssetPath(id)) || Protocol.HashFile(AssetPath(id)) != recipe.OutputHash)
             throw new IOException("This seed's game data is missing or damaged. Generate the seed again or import its recipe.");
     }
