@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 
@@ -141,4 +142,15 @@ public sealed class RelayTests : IAsyncLifetime
         var late = await Connect(Hello("join", host.Welcome.Code, "Cleo"));
         Assert.Equal(0x02, late.Welcome.State![4]);
     }
+#if NET
+
+    [Fact]
+    public async Task RelayServerStopsOnAStopSignal()
+    {
+        using var server = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "RelayServer.dll"), "--bind", "http://127.0.0.1:0"]) { RedirectStandardOutput = true })!;
+        Assert.StartsWith("Relay listening", await server.StandardOutput.ReadLineAsync());
+        await Process.Start("kill", ["-TERM", server.Id.ToString()])!.WaitForExitAsync();
+        Assert.True(server.WaitForExit(10_000));
+    }
+#endif
 }

@@ -108,6 +108,7 @@ public sealed class StandInTests : LauncherTest
         await Until(form, () => Log.Contains("Player 2 (Bob) is in the game."));
         Assert.Contains("Room start frame received", Log);
         await UntilStatus(form, "Game closed");
+        Assert.StartsWith("Continue", Ui.All(form).OfType<ComboBox>().Single(c => c.AccessibleName == "Online campaign").Text);
         await Close(form);
     });
 }

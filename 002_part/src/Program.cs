@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using ZeldaCompanion;
 
@@ -14,9 +15,10 @@ public class Program
         {
             await relay.Start();
             var done = new TaskCompletionSource();
-            // Setting Cancel keeps the process alive after Ctrl+C, so control returns here and the
-            // finally block can dispose the relay.
+            // Setting Cancel keeps the process alive after Ctrl+C or a stop signal (SIGTERM), so
+            // control returns here and the finally block can dispose the relay.
             Console.CancelKeyPress += (_, e) => { e.Cancel = true; done.TrySetResult(); };
+            using var stop = PosixSignalRegistration.Create(PosixSignal.SIGTERM, e => { e.Cancel = true; done.TrySetResult(); });
             Console.WriteLine("Press Ctrl+C to stop. /health and /room; no game assets on server.");
             await done.Task;
         }
