@@ -71,23 +71,23 @@ public sealed class Bridge : IAsyncDisposable
         await ws.ConnectAsync(uri, timeout.Token);
         await Protocol.SendJson(ws, hello, timeout.Token);
         var message = await Protocol.ReadAsync(ws, timeout.Token) ?? throw new IOException(ws.CloseStatusDescription ?? "Relay refused the room.");
-        if (message.Item2 != WebSocketMessageType.Text) throw new InvalidDataException("Invalid relay reply.");
-        Welcome = JsonSerializer.Deserialize<Welcome>(message.Item1) ?? throw new InvalidDataException("Missing welcome.");
+        if (message.Type != WebSocketMessageType.Text) throw new InvalidDataException("Invalid relay reply.");
+        Welcome = JsonSerializer.Deserialize<Welcome>(message.Bytes) ?? throw new InvalidDataException("Missing welcome.");
         // Reject a welcome with a slot outside 1 to 8, a code that isn't 16 hex digits, another
         // mode, or invalid state or world data. Nothing is stored for the session until all of
         // these pass.
-        if (Welcome.Slot is < 1 or > 8 || Welcome.Code.Length != 16 || !Welcome.Code.All(Uri.IsHexDigit) || Welcome.Mode != "coop-alpha" || !Protocol.ValidState(Welcome.State ?? []) || !Protocol.ValidWorld(Welcome.World ?? [])) throw new InvalidDataException("Unsupported relay reply.");
+        if (Welcome.Slot is < 1 or > Protocol.MaxPlayers || Welcome.Code.Length != 16 || !Welcome.Code.All(Uri.IsHexDigit) || Welcome.Mode != "coop-alpha" || !Protocol.ValidState(Welcome.State ?? []) || !Protocol.ValidWorld(Welcome.World ?? [])) throw new InvalidDataException("Unsupported relay reply.");
         players = Welcome.Players ?? [];
         SharedCombat = hello.SharedCombat;
         PlayerName = hello.Name;
         // The start frame is assembled from the welcome and parked in slot 0 of the waiting
         // buffer. The game receives it as soon as its first frame arrives.
-        var start = new byte[4320];
+        var start = new byte[Protocol.Size];
         "Z3N2"u8.CopyTo(start);
-        Welcome.State.CopyTo(start, 160);
+        Welcome.State.CopyTo(start, Protocol.StateOffset);
         BinaryPrimitives.WriteUInt32LittleEndian(start.AsSpan(8), 1);
         waiting[0] = start;
-        Welcome.World.CopyTo(start, 3328);
+        Welcome.World.CopyTo(start, Protocol.WorldOffset);
         // All three loops share one lifetime, and Run cancels it when any of them ends, so one
         // failure stops the whole bridge.
         tasks = [Run(UdpLoop), Run(SendLoop), Run(ReceiveLoop)];
@@ -157,20 +157,20 @@ public sealed class Bridge : IAsyncDisposable
         while (!life.IsCancellationRequested)
         {
             var m = await Protocol.ReadAsync(ws, life.Token); if (m == null) { log("Peer relay disconnected. Game can continue solo in its private profile."); return; }
-            if (m.Value.Item2 == WebSocketMessageType.Text)
+            if (m.Value.Type == WebSocketMessageType.Text)
             {
-                var roster = JsonSerializer.Deserialize<Roster>(m.Value.Item1);
+                var roster = JsonSerializer.Deserialize<Roster>(m.Value.Bytes);
                 // Rosters must have at most eight players, slots 1 to 8 with no duplicates, and
                 // valid names. A bad roster ends the connection rather than being partly applied.
-                if (roster?.Type != "roster" || roster.Players.Length > 8 || roster.Players.Any(p => p.Slot is < 1 or > 8 || !Protocol.ValidName(p.Name)) || roster.Players.Select(p => p.Slot).Distinct().Count() != roster.Players.Length)
+                if (roster?.Type != "roster" || roster.Players.Length > Protocol.MaxPlayers || roster.Players.Any(p => p.Slot is < 1 or > Protocol.MaxPlayers || !Protocol.ValidName(p.Name)) || roster.Players.Select(p => p.Slot).Distinct().Count() != roster.Players.Length)
                     throw new InvalidDataException("Invalid room roster.");
                 Volatile.Write(ref players, roster.Players);
                 continue;
             }
-            var f = Protocol.Unpack(m.Value.Item1);
+            var f = Protocol.Unpack(m.Value.Bytes);
             // A frame for this player's own slot coming back from the relay is treated as a
             // protocol error.
-            if (m.Value.Item2 != WebSocketMessageType.Binary || !Protocol.Valid(f, false) || f[13] == Welcome.Slot) throw new IOException("Invalid relay player frame.");
+            if (m.Value.Type != WebSocketMessageType.Binary || !Protocol.Valid(f, false) || f[13] == Welcome.Slot) throw new IOException("Invalid relay player frame.");
             if (Received++ == 0) log($"Other player is sending game frames (player {f[13]}).");
             locations[f[13]] = f[..26];
             LastPeerFrame = Environment.TickCount64;

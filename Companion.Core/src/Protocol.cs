@@ -198,9 +198,9 @@ public static class Protocol
         b[12] <= 1 && b[13] <= 8 && (!local || b[13] >= 1) &&
         b[14] <= 1 && b[18] <= 1 && b[19] == 0 &&
         b[30..32].IndexOfAnyExcept((byte)0) < 0 && b[128] == 0 &&
-        b[129..160].IndexOfAnyExcept((byte)0) < 0 &&
+        b[129..StateOffset].IndexOfAnyExcept((byte)0) < 0 &&
         ValidState(b.AsSpan(StateOffset, StateSize)) &&
-        b[224..256].IndexOfAnyExcept((byte)0) < 0 &&
+        b[224..Header].IndexOfAnyExcept((byte)0) < 0 &&
         ValidWorld(b.AsSpan(WorldOffset, WorldSize)) &&
         ValidFight(b.AsSpan(FightOffset, FightSize));
 

@@ -28,7 +28,7 @@ public sealed partial class Relay
         var refusal = hello == null ? "Send a hello first."
             : hello.Build != Protocol.Build ? $"This relay runs {Protocol.Build}. Everyone needs the same launcher version."
             : !Protocol.ValidName(hello.Name) ? "Choose a name of 1 to 24 characters."
-            : !Hash(hello.Assets) || !Hash(hello.Settings) ? "Invalid game data or settings hash."
+            : !ValidHash(hello.Assets) || !ValidHash(hello.Settings) ? "Invalid game data or settings hash."
             : hello.Action is not ("create" or "join") ? "Unknown room action."
             : null;
         Room? room = null; Peer? peer = null; Welcome? welcome = null;

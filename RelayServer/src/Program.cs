@@ -9,8 +9,8 @@ public class Program
     {
         // The bind option is honored only when it is the sole argument pair; any other argument
         // shape falls back to the default loopback address.
-        string p = args.Length == 2 && args[0] == "--bind" ? args[1] : "http://127.0.0.1:24816";
-        var relay = new Relay(p);
+        string bindUrl = args.Length == 2 && args[0] == "--bind" ? args[1] : "http://127.0.0.1:24816";
+        var relay = new Relay(bindUrl);
         try
         {
             await relay.Start();

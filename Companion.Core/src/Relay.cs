@@ -14,11 +14,10 @@ using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.WebSockets;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using ZeldaCompanion;
 
 namespace ZeldaCompanion;
 
-#region Protocol
+#region Relay
 public sealed partial class Relay : IAsyncDisposable
 {
     public string ListenUrl => app.Urls.First();
@@ -79,7 +78,7 @@ public sealed partial class Relay : IAsyncDisposable
     /// <summary>
     /// Accepts only a 64-character hex string; null fails.
     /// </summary>
-    static bool Hash(string? s) => s?.Length==64 && s.All(Uri.IsHexDigit);
+    static bool ValidHash(string? s) => s?.Length==64 && s.All(Uri.IsHexDigit);
 
     public async ValueTask DisposeAsync()
     {
@@ -116,13 +115,13 @@ public sealed partial class Relay : IAsyncDisposable
     {
         public readonly Hello Hello=hello;
         public readonly List<Peer> Peers=new();
-        public readonly byte[] State=new byte[64];
-        public readonly byte[] World=new byte[736];
+        public readonly byte[] State=new byte[Protocol.StateSize];
+        public readonly byte[] World=new byte[Protocol.WorldSize];
     }
 }
 #endregion
 
-#region Flagship item randomizer
+#region Treasure Shuffle records
 public sealed record ShuffleOptions(string Style = "Balanced", bool HeartPieces = false);
 public sealed record ShuffleRecipe(int Version, string Seed, ShuffleOptions Options, string BaseHash, string Id, string OutputHash);
 public sealed record ShuffleChest(int Index, int Room, int Slot, bool Big, byte Before, byte After);
