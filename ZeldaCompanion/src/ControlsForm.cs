@@ -207,7 +207,7 @@ public sealed class CaptureInputForm : Form
             Keys.Back => "Backspace", Keys.CapsLock => "CapsLock", Keys.PageUp => "PageUp", Keys.PageDown => "PageDown",
             Keys.OemMinus => "-", Keys.Oemplus => "=", Keys.OemPeriod => ".", Keys.OemQuestion => "/", Keys.Oemtilde => "`", Keys.OemOpenBrackets => "[", Keys.Oem6 => "]", Keys.Oem5 => "\\", Keys.OemQuotes => "'", Keys.Oem1 => ";",
             Keys.Decimal => "Keypad .", Keys.Add => "Keypad +", Keys.Subtract => "Keypad -", Keys.Multiply => "Keypad *", Keys.Divide => "Keypad /", Keys.LWin or Keys.RWin or Keys.Oemcomma => null,
-            >= Keys.A and <= Keys.Z => key.ToString().ToLowerInvariant(), >= Keys.D0 and <= Keys.D9 => ((int)(key - Keys.D0)).ToString(), >= Keys.NumPad0 and <= Keys.NumPad9 => "Keypad " + (int)(key - Keys.NumPad0), _ => key.ToString()
+            >= Keys.A and <= Keys.Z => key.ToString().ToLowerInvariant(), >= Keys.D0 and <= Keys.D9 => (key - Keys.D0).ToString(), >= Keys.NumPad0 and <= Keys.NumPad9 => "Keypad " + (key - Keys.NumPad0), _ => key.ToString()
         };
         if (result is null) return null;
         // Modifier prefixes are always written in Ctrl, Alt, Shift order, so the same chord always

@@ -82,7 +82,7 @@ internal sealed class MusicPage
         {
             // Refresh always adds the original-music item first and selects an index, so
             // SelectedItem is non-null here.
-            MusicPage.Item choice = (MusicPage.Item)selection.SelectedItem!;
+            Item choice = (Item)selection.SelectedItem!;
             // An empty pack id means the original music.
             SoundtrackChoice value = new(choice.Pack?.Id ?? "", (int)volume.Value, resume.Checked, deluxe.Checked);
             library.Save(value, Path.Combine(Install.Game, "zelda3.ini"));
@@ -155,16 +155,16 @@ internal sealed class MusicPage
     /// </summary>
     private void Refresh(string id)
     {
-        refreshing = true; selection.Items.Clear(); selection.Items.Add(new MusicPage.Item(null));
-        selection.Items.AddRange(library.Packs().Select(p => new MusicPage.Item(p)).ToArray());
+        refreshing = true; selection.Items.Clear(); selection.Items.Add(new Item(null));
+        selection.Items.AddRange(library.Packs().Select(p => new Item(p)).ToArray());
         selection.SelectedIndex = Enumerable.Range(0, selection.Items.Count)
-            .FirstOrDefault(i => ((MusicPage.Item)selection.Items[i]!).Pack?.Id == id);
+            .FirstOrDefault(i => ((Item)selection.Items[i]!).Pack?.Id == id);
         refreshing = false; UpdateDetails();
     }
 
     private void UpdateDetails()
     {
-        SoundtrackPack? pack = (selection.SelectedItem as MusicPage.Item)?.Pack;
+        SoundtrackPack? pack = (selection.SelectedItem as Item)?.Pack;
         if (pack == null)
         {
             details.Text = "The game's original soundtrack. No downloaded audio is required.";
@@ -189,7 +189,7 @@ internal sealed class MusicPage
     {
         enabled = value;
         selection.Enabled = importZip.Enabled = importFolder.Enabled = save.Enabled = value;
-        bool hasPack = (selection.SelectedItem as MusicPage.Item)?.Pack != null;
+        bool hasPack = (selection.SelectedItem as Item)?.Pack != null;
         volume.Enabled = resume.Enabled = deluxe.Enabled = value && hasPack;
         deluxeHint.Visible = resume.Visible = deluxe.Visible = hasPack;
     }

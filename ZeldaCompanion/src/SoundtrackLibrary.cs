@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.Drawing.Drawing2D;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
