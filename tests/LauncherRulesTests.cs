@@ -1,7 +1,7 @@
 namespace Tests;
 
 /// <summary>
-/// The rules the launcher's jobs rest on: settings file edits, bindings, soundtrack refusals and
+/// The rules the launcher's features rest on: settings file edits, bindings, soundtrack refusals and
 /// online campaigns.
 /// </summary>
 public sealed class LauncherRulesTests : LauncherTest

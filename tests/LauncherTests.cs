@@ -3,7 +3,7 @@ using System.IO.Compression;
 namespace Tests;
 
 /// <summary>
-/// The launcher's jobs that need no game, through MainForm and its own buttons.
+/// The launcher's features that need no game, through MainForm and its own buttons.
 /// </summary>
 public sealed class LauncherTests : LauncherTest
 {

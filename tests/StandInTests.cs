@@ -5,7 +5,7 @@ using System.Text;
 namespace Tests;
 
 /// <summary>
-/// The launcher's jobs that run the host stand-ins: the asset tool and the game.
+/// The launcher's features that run the host stand-ins: the asset tool and the game.
 /// </summary>
 public sealed class StandInTests : LauncherTest
 {
